@@ -43,10 +43,10 @@ public class BlockCharge : Block, IClaimBreakInteraction
         {
             // Help arrays are cached per api, so all charge blocks share one instance. Only the
             // client builds them.
-            interactions = ObjectCacheUtil.GetOrCreate(api, "aegisbreaching:charge-help", () => [
+            interactions = ObjectCacheUtil.GetOrCreate<WorldInteraction[]>(api, "aegisbreaching:charge-help", () => [
                 new WorldInteraction { MouseButton = EnumMouseButton.Right, ActionLangCode = "aegisbreaching:blockhelp-arm" }
             ]);
-            pickupInteractions = ObjectCacheUtil.GetOrCreate(api, "aegisbreaching:pickup-help", () => [
+            pickupInteractions = ObjectCacheUtil.GetOrCreate<WorldInteraction[]>(api, "aegisbreaching:pickup-help", () => [
                 new WorldInteraction { MouseButton = EnumMouseButton.Right, ActionLangCode = "aegisbreaching:blockhelp-pickup" }
             ]);
         }
