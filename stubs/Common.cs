@@ -36,7 +36,6 @@ public abstract class ModSystem
     public virtual bool ShouldLoad(EnumAppSide forSide) => true;
     public virtual void Start(ICoreAPI api) { }
     public virtual void StartServerSide(ICoreServerAPI api) { }
-    public virtual void StartClientSide(ICoreClientAPI api) { }
     public virtual void Dispose() { }
 }
 

@@ -29,7 +29,6 @@ namespace Vintagestory.API.Server
 
 namespace Vintagestory.API.Client
 {
-    public interface ICoreClientAPI : ICoreAPI;
     public enum EnumMouseButton { Left, Right }
 
     public class WorldInteraction

@@ -11,7 +11,7 @@ using Vintagestory.GameContent;
 
 namespace StubHost;
 
-public class StubGame(EnumAppSide side) : ICoreServerAPI, ICoreClientAPI, IModLoader, IWorldAccessor, IBlockAccessor, ITesselatorAPI, ITerrainMeshPool
+public class StubGame(EnumAppSide side) : ICoreServerAPI, IModLoader, IWorldAccessor, IBlockAccessor, ITesselatorAPI, ITerrainMeshPool
 {
     public readonly Dictionary<string, Type> ItemClasses = [], BlockClasses = [], BlockEntityClasses = [];
     public readonly List<ModSystem> Systems = [];
@@ -47,9 +47,7 @@ public class StubGame(EnumAppSide side) : ICoreServerAPI, ICoreClientAPI, IModLo
         foreach (var system in Systems) system.Start(this);
         foreach (var dir in Directory.GetDirectories(Path.Combine(modFolder, "assets"))) loadAssets(Path.GetFileName(dir), dir);
         foreach (var collectible in Items.Concat<CollectibleObject>(Blocks)) collectible.OnLoaded(this);
-        foreach (var system in Systems)
-            if (Side == EnumAppSide.Server) system.StartServerSide(this);
-            else system.StartClientSide(this);
+        if (Side == EnumAppSide.Server) foreach (var system in Systems) system.StartServerSide(this);
     }
 
     void loadAssets(string domain, string dir)
