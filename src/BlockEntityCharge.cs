@@ -26,7 +26,7 @@ public class BlockEntityCharge : BlockEntity, IRotatable
     public ItemStack? Target;
     public float FuseRemaining;
     public bool Armed;
-    public float ArmingSeconds = 3;
+    public float ArmingSeconds = BreachingSystem.DefaultArmingSeconds;
     public string ArmingPlayerUid = "";
     public long ArmingStartedMs;
     IProgressBar? armingProgress;
